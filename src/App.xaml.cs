@@ -35,6 +35,13 @@ public partial class App : Application
         {
             MainWindow = new MainWindow();
             MainWindow.Show();
+            // An updated version confirms here that it started; without it the updater rolls back.
+            Services.UpdateInstaller.MarkHealthy(e.Args);
+            if (e.Args.Contains("--update-failed"))
+            {
+                MessageBox.Show("Обновление не установлено: восстановлена предыдущая версия.", "Majestic Rules",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
         catch (Exception ex)
         {

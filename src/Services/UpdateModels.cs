@@ -13,3 +13,11 @@ public sealed record UpdateJob(
     string InstallDirectory,
     string Version,
     UpdateFile[] Files);
+/// <summary>
+/// The backend's latest desktop release; Url may be relative to latest.json.
+/// </summary>
+public sealed record DesktopRelease(string Version, string Url, string Sha256);
+/// <summary>
+/// A downloaded and unpacked update: Directory is the job folder, Payload the unpacked files.
+/// </summary>
+public sealed record PreparedUpdate(DesktopRelease Release, string Directory, string Payload);
