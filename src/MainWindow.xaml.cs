@@ -151,12 +151,7 @@ public partial class MainWindow : Window
     void Open_Click(object sender, RoutedEventArgs e) =>
         Process.Start(new ProcessStartInfo(((Article)DetailsPanel.DataContext).Url) { UseShellExecute = true });
 
-    void Favorite_Click(object sender, RoutedEventArgs e)
-    {
-        var article = (Article)DetailsPanel.DataContext;
-        ToggleFavorite(article);
-        FavoriteButton.Content = FavoriteLabel(article);
-    }
+    void Favorite_Click(object sender, RoutedEventArgs e) => ToggleFavorite((Article)DetailsPanel.DataContext);
 
     void ItemFavorite_Click(object sender, RoutedEventArgs e) => ToggleFavorite((Article)((Button)sender).DataContext);
 
@@ -170,6 +165,7 @@ public partial class MainWindow : Window
     {
         if (preferences.Favorites.RemoveAll(f => f.Id == article.Id) == 0) preferences.Favorites.Add(article);
         store.SavePreferences(preferences);
+        if (DetailsPanel.DataContext is Article shown) FavoriteButton.Content = FavoriteLabel(shown);
         if (kind == "favorites") Filter();
     }
 
