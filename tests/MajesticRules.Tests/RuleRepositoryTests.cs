@@ -63,6 +63,19 @@ public class RuleRepositoryTests
     }
 
     [Fact]
+    public async Task RulesWithCommentsAndTrailingCommasLoadFromTheNetwork()
+    {
+        var (repository, _, _) = Create(_ => TestData.Bytes("""
+            // Правила
+            {"data": {"Общие": {"articles": [{"code": "1", "title": "Пункт"}, /* конец */ ]}, }, }
+            """));
+
+        var (articles, error) = await repository.LoadAsync("ro", "rules", "Москва", true, CancellationToken.None);
+
+        Assert.Equal((3, ""), (articles.Count, error));
+    }
+
+    [Fact]
     public async Task LawsWithNothingSavedAndNoNetworkFail()
     {
         var (repository, _, _) = Create(_ => null);
