@@ -63,12 +63,12 @@ public sealed class RuleRepository
             }, refresh, token);
             // Network-sourced data reports no error; a cached or other source is passed on as the
             // status text.
-            return (Parse(json.Text, project, kind, name), json.Source == "сеть" ? "" : json.Source);
+            return (Articles: Parse(json.Text, project, kind, name), Status: json.Source == "сеть" ? "" : json.Source);
         });
-        var r = await Task.WhenAll(tasks);
+        var files = await Task.WhenAll(tasks);
         // Identical status texts from the parallel files are merged once, so three cache hits
         // yield one message.
-        return (r.SelectMany(x => x.Item1).ToList(), string.Join("; ", r.Select(x => x.Item2).Distinct()));
+        return (files.SelectMany(x => x.Articles).ToList(), string.Join("; ", files.Select(x => x.Status).Distinct()));
     }
     public List<Article> Parse(string json, string project, string kind, string server)
     {
